@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.IO;
+
+namespace JalvaDex.Primitives
+{
+    public class SQLUpdaterDataSBiznes : SQLUpdaterData
+    {
+        public string VersjaFrom { get; protected set; }
+
+        public string VersjaTo { get; protected set; }
+
+        public SQLUpdaterDataSBiznes()
+        {
+            VersjaFrom = "";
+            VersjaTo = "";
+        }
+
+        public new static SQLUpdaterDataSBiznes[] LoadFromAssembly(string filename)
+        {
+            var info = new List<SQLUpdaterDataSBiznes>();
+
+            var appDomain = AppDomain.CreateDomain("");
+            appDomain.SetData("filename", filename);
+            Assembly assembly = appDomain.Load(System.Reflection.AssemblyName.GetAssemblyName(filename));
+            Type has_interface = null;
+
+            foreach (var t in assembly.GetReferencedAssemblies())
+            {
+                if (t.Name == "JalvaDex.Primitives")
+                {
+                    using (Stream stream = assembly.GetManifestResourceStream("JalvaDex.JalvaDex.Primitives.dll"))
+                    {
+                        if (stream != null)
+                        {
+                            byte[] resource = new byte[stream.Length];
+                            stream.Read(resource, 0, resource.Length);
+
+                            var dll = appDomain.Load(resource);
+                            has_interface = dll.GetType(typeof(SQLUpdaterDataSBiznes).FullName);
+
+                            if (has_interface != null)
+                            {
+                                //przeszukaj wszystkie typy 
+                                foreach (var cw in assembly.GetTypes())
+                                {
+                                    //jeśli typ definiuje sada update
+                                    if (cw.BaseType == has_interface || cw.IsSubclassOf(has_interface))
+                                    {
+                                        info.Add((SQLUpdaterDataSBiznes)Activator.CreateInstance(cw));
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            AppDomain.Unload(appDomain);
+            return info.ToArray();
+        }
+
+        /// <summary>
+        /// Wczytuje starą wersję updatera
+        /// </summary>
+        /// <param name="filename"></param>
+        /// <returns></returns>
+        public new static SQLUpdaterDataSBiznes LoadFromOldVersion(string filename)
+        {
+            var opcje = SQLUpdaterOptions.Read(filename);
+            SQLUpdaterDataSBiznes _data = new SQLUpdaterDataSBiznes();
+            _data.Notka = opcje.GetNotkaText();
+            _data.Info = opcje.GetInfoText();
+            _data.ListDBScript = String.Join(Environment.NewLine + "GO", opcje.GetDbListScripts());
+            _data.CheckScript = String.Join(Environment.NewLine + "GO", opcje.GetDbCheckScripts());
+            int i = 1;
+            foreach (var save_script in opcje.UpgradeScripts)
+            {
+                _data.Scripts.Add(i.ToString(), save_script);
+                i++;
+            }
+            return _data;
+        }
+    }
+
+}
