@@ -68,7 +68,7 @@ namespace JalvaDex.Primitives
             _data.CheckScript = String.Join(Environment.NewLine + "GO", opcje.GetDbCheckScripts());
             int i = 1;
             foreach(var  save_script in opcje.UpgradeScripts){
-                _data.Scripts.Add(i.ToString(), save_script);
+                _data.Scripts.Add(i.ToString(), opcje.ReadResources(save_script));
                 i++;
             }
             return _data;

@@ -77,7 +77,7 @@ namespace JalvaDex.Primitives
             int i = 1;
             foreach (var save_script in opcje.UpgradeScripts)
             {
-                _data.Scripts.Add(i.ToString(), save_script);
+                _data.Scripts.Add(i.ToString(), opcje.ReadResources(save_script));
                 i++;
             }
             return _data;
