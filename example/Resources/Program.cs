@@ -1,6 +1,7 @@
 ﻿using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 namespace JalvaDex
@@ -15,6 +16,15 @@ namespace JalvaDex
         {
             //biblioteki są w zasobach jako JalvaDex.<nazwa>.dll
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(LoadResourceAssembly);
+            Run();
+        }
+
+        /// <summary>
+        /// Osobna metoda: typy okna ładują się dopiero po podpięciu LoadResourceAssembly.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void Run()
+        {
             Application.EnableVisualStyles();
             Application.Run(new frm_update());
         }
