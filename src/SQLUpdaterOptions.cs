@@ -198,9 +198,9 @@ namespace JalvaDex.Primitives
                 csc.StartInfo.CreateNoWindow = true;
 
                 csc.Start();
+                var result = csc.StandardOutput.ReadToEnd();
                 csc.WaitForExit();
 
-                var result = csc.StandardOutput.ReadToEnd();
                 result = result.Replace("\r\r\n\r\r\nThis compiler is provided as part of the Microsoft (R) .NET Framework, but only supports language versions up to C# 5, which is no longer the latest version. For compilers that support newer versions of the C# programming language, see http://go.microsoft.com/fwlink/?LinkID=533240", "");
 
                 if (!String.IsNullOrEmpty(result))
