@@ -47,7 +47,7 @@ namespace JalvaDex.Primitives
                                 foreach (var cw in assembly.GetTypes())
                                 {
                                     //jeśli typ definiuje sada update
-                                    if (cw.BaseType == has_interface || cw.IsSubclassOf(has_interface))
+                                    if (cw.BaseType == typeof(SQLUpdaterDataSBiznes) || cw.IsSubclassOf(typeof(SQLUpdaterDataSBiznes)))
                                     {
                                         info.Add((SQLUpdaterDataSBiznes)Activator.CreateInstance(cw));
                                     }
