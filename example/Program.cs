@@ -81,7 +81,7 @@ namespace JalvaDex
         }
 
         /// <summary>
-        /// Kompiluje updater z podanych plików; potrzebuje kompilatora C:\Windows\Microsoft.NET\Framework\v2.0.50727\csc.exe
+        /// Kompiluje updater z podanych plików; potrzebuje kompilatora C:\Windows\Microsoft.NET\Framework\v4.0.30319\csc.exe
         /// </summary>
         static void Compile(string[] args)
         {

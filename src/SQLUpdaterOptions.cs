@@ -142,7 +142,7 @@ namespace JalvaDex.Primitives
             }
             using (Process csc = new Process())
             {
-                csc.StartInfo.FileName = @"C:\Windows\Microsoft.NET\Framework\v2.0.50727\csc.exe";
+                csc.StartInfo.FileName = @"C:\Windows\Microsoft.NET\Framework\v4.0.30319\csc.exe";
                 csc.StartInfo.Arguments = " /noconfig /unsafe+ /nowarn:1701,1702 /nostdlib+ /platform:x86 /errorreport:prompt /warn:4 /define:TRACE /errorendlocation /preferreduilang:pl-PL /highentropyva- /reference:C:\\Windows\\Microsoft.NET\\Framework\\v2.0.50727\\mscorlib.dll /reference:C:\\Windows\\Microsoft.NET\\Framework\\v2.0.50727\\System.dll /reference:C:\\Windows\\Microsoft.NET\\Framework\\v2.0.50727\\System.Drawing.dll /reference:C:\\Windows\\Microsoft.NET\\Framework\\v2.0.50727\\System.Data.dll /reference:C:\\Windows\\Microsoft.NET\\Framework\\v2.0.50727\\System.Xml.dll /reference:C:\\Windows\\Microsoft.NET\\Framework\\v2.0.50727\\System.Windows.Forms.dll /debug:pdbonly /filealign:512 /optimize+ /out:\"" + output + ".exe\" /target:winexe /utf8output";
 
                 //dodaj pliki aktualizacji
