@@ -4,6 +4,7 @@ using System.Linq;
 using System.Data.SqlClient;
 using System.IO;
 using System.ComponentModel;
+using System.Text.RegularExpressions;
 
 namespace JalvaDex.Primitives
 {
@@ -131,7 +132,7 @@ namespace JalvaDex.Primitives
 
         private string[] SplitScript(string script)
         {
-            return script.Split(new[] { Environment.NewLine + "GO" }, StringSplitOptions.RemoveEmptyEntries);
+            return Regex.Split(script, Regex.Escape(Environment.NewLine) + @"GO\b").Where(s => s != "").ToArray();
         }
     }
 }

@@ -9,7 +9,7 @@ namespace JalvaDex.Primitives.Tests
     public class SQLUpdaterTests : IClassFixture<SqlServerStandIn>
     {
         static readonly string NL = Environment.NewLine;
-        static readonly string[] UpdaterScripts = { "CREATE TABLE t (a INT)" + NL + "GO" + NL + "INSERT INTO t VALUES (1)", "INSERT INTO t VALUES (2)" };
+        static readonly string[] UpdaterScripts = { "CREATE TABLE t (a INT," + NL + "GOSC INT)" + NL + "GO" + NL + "INSERT INTO t (a) VALUES (1)", "INSERT INTO t (a) VALUES (2)" };
         static readonly Lazy<string> Updater = new Lazy<string>(() => SqlServerStandIn.Compile("stary_updater", "class Z {}",
             Text("JalvaDex.@@CheckScript@@.sql", "SELECT powod FROM blokada"), Text("JalvaDex.@@Notka@@.txt", "Notka zażółć"),
             Text("JalvaDex.@@Info@@.txt", "Info"), Text("JalvaDex.001.sql", UpdaterScripts[0]), Text("JalvaDex.002.sql", UpdaterScripts[1])));
@@ -107,7 +107,7 @@ public class ZestawSBiznes : JalvaDex.Primitives.SQLUpdaterDataSBiznes
             Assert.Equal("2", _server.Execute("aktualizacja", "SELECT COUNT(*) FROM t WHERE a IN (1, 2)").ToString());
             Assert.Equal(100, progress.Last());
             Assert.Equal(progress.OrderBy(p => p), progress);
-            Assert.Matches("SCRIPT 2 GO -+" + NL + "INSERT INTO t VALUES \\(2\\)", File.ReadAllText(main.File_log));
+            Assert.Matches("SCRIPT 2 GO -+" + NL + "INSERT INTO t \\(a\\) VALUES \\(2\\)", File.ReadAllText(main.File_log));
         }
 
         [Fact]
