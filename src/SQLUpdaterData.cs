@@ -42,12 +42,12 @@ namespace JalvaDex.Primitives
             //wczytaj zestaw z pliku
             Assembly assembly = Assembly.LoadFile(filename);
             //przeszukaj wszystkie typy 
-            foreach (var cw in assembly.GetTypes())
+            foreach (var type in assembly.GetTypes())
             {
                 //jeśli typ definiuje sada update
-                if (cw.IsSubclassOf(typeof(SQLUpdaterData)))
+                if (type.IsSubclassOf(typeof(SQLUpdaterData)))
                 {
-                    info.Add((SQLUpdaterData)Activator.CreateInstance(cw));
+                    info.Add((SQLUpdaterData)Activator.CreateInstance(type));
                 }
             }
             return info.ToArray();

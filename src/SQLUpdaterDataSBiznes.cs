@@ -25,11 +25,11 @@ namespace JalvaDex.Primitives
             var appDomain = AppDomain.CreateDomain("");
             appDomain.SetData("filename", filename);
             Assembly assembly = appDomain.Load(System.Reflection.AssemblyName.GetAssemblyName(filename));
-            Type has_interface = null;
+            Type sbiznes_type = null;
 
-            foreach (var t in assembly.GetReferencedAssemblies())
+            foreach (var reference in assembly.GetReferencedAssemblies())
             {
-                if (t.Name == "JalvaDex.Primitives")
+                if (reference.Name == "JalvaDex.Primitives")
                 {
                     using (Stream stream = assembly.GetManifestResourceStream("JalvaDex.JalvaDex.Primitives.dll"))
                     {
@@ -39,17 +39,17 @@ namespace JalvaDex.Primitives
                             stream.Read(resource, 0, resource.Length);
 
                             var dll = appDomain.Load(resource);
-                            has_interface = dll.GetType(typeof(SQLUpdaterDataSBiznes).FullName);
+                            sbiznes_type = dll.GetType(typeof(SQLUpdaterDataSBiznes).FullName);
 
-                            if (has_interface != null)
+                            if (sbiznes_type != null)
                             {
                                 //przeszukaj wszystkie typy 
-                                foreach (var cw in assembly.GetTypes())
+                                foreach (var type in assembly.GetTypes())
                                 {
                                     //jeśli typ definiuje sada update
-                                    if (cw.BaseType == typeof(SQLUpdaterDataSBiznes) || cw.IsSubclassOf(typeof(SQLUpdaterDataSBiznes)))
+                                    if (type.BaseType == typeof(SQLUpdaterDataSBiznes) || type.IsSubclassOf(typeof(SQLUpdaterDataSBiznes)))
                                     {
-                                        info.Add((SQLUpdaterDataSBiznes)Activator.CreateInstance(cw));
+                                        info.Add((SQLUpdaterDataSBiznes)Activator.CreateInstance(type));
                                     }
                                 }
                             }
