@@ -61,17 +61,17 @@ namespace JalvaDex.Primitives
         public static SQLUpdaterData LoadFromOldVersion(string filename)
         {
             var opcje = SQLUpdaterOptions.Read(filename);
-            SQLUpdaterData _data = new SQLUpdaterData();
-            _data.Notka = opcje.GetNotkaText();
-            _data.Info = opcje.GetInfoText();
-            _data.ListDBScript = String.Join(Environment.NewLine + "GO", opcje.GetDbListScripts());
-            _data.CheckScript = String.Join(Environment.NewLine + "GO", opcje.GetDbCheckScripts());
+            SQLUpdaterData data = new SQLUpdaterData();
+            data.Notka = opcje.GetNotkaText();
+            data.Info = opcje.GetInfoText();
+            data.ListDBScript = String.Join(Environment.NewLine + "GO", opcje.GetDbListScripts());
+            data.CheckScript = String.Join(Environment.NewLine + "GO", opcje.GetDbCheckScripts());
             int i = 1;
             foreach(var  save_script in opcje.UpgradeScripts){
-                _data.Scripts.Add(i.ToString(), opcje.ReadResources(save_script));
+                data.Scripts.Add(i.ToString(), opcje.ReadResources(save_script));
                 i++;
             }
-            return _data;
+            return data;
         }
 
         private string writeResource(string directory, string name, string new_name = null)

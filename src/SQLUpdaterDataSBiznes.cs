@@ -69,18 +69,18 @@ namespace JalvaDex.Primitives
         public new static SQLUpdaterDataSBiznes LoadFromOldVersion(string filename)
         {
             var opcje = SQLUpdaterOptions.Read(filename);
-            SQLUpdaterDataSBiznes _data = new SQLUpdaterDataSBiznes();
-            _data.Notka = opcje.GetNotkaText();
-            _data.Info = opcje.GetInfoText();
-            _data.ListDBScript = String.Join(Environment.NewLine + "GO", opcje.GetDbListScripts());
-            _data.CheckScript = String.Join(Environment.NewLine + "GO", opcje.GetDbCheckScripts());
+            SQLUpdaterDataSBiznes data = new SQLUpdaterDataSBiznes();
+            data.Notka = opcje.GetNotkaText();
+            data.Info = opcje.GetInfoText();
+            data.ListDBScript = String.Join(Environment.NewLine + "GO", opcje.GetDbListScripts());
+            data.CheckScript = String.Join(Environment.NewLine + "GO", opcje.GetDbCheckScripts());
             int i = 1;
             foreach (var save_script in opcje.UpgradeScripts)
             {
-                _data.Scripts.Add(i.ToString(), opcje.ReadResources(save_script));
+                data.Scripts.Add(i.ToString(), opcje.ReadResources(save_script));
                 i++;
             }
-            return _data;
+            return data;
         }
     }
 
