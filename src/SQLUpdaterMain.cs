@@ -35,15 +35,15 @@ namespace JalvaDex.Primitives
                 {
                     command.CommandTimeout = 300; //5 min
 
-                    var t = new string[_data.Scripts.Count];
-                    _data.Scripts.Values.CopyTo(t, 0);
-                    for (int i = 0; i < t.Length; i++)
+                    var scripts = new string[_data.Scripts.Count];
+                    _data.Scripts.Values.CopyTo(scripts, 0);
+                    for (int i = 0; i < scripts.Length; i++)
                     {
                         //zapisz log
                         Log("------------------------ SCRIPT " + (i + 1) + " GO ------------------------" + Environment.NewLine);
                         //pobierz skrypt
                         int s = 0;
-                        string[] commands = SplitScript(t[i]);
+                        string[] commands = SplitScript(scripts[i]);
                         foreach (string script in commands)
                         {
                             command.CommandText = script;
