@@ -130,7 +130,7 @@ namespace JalvaDex.Primitives
             }
         }
 
-        private string[] SplitScript(string script)
+        internal static string[] SplitScript(string script)
         {
             return Regex.Split(script, Regex.Escape(Environment.NewLine) + @"GO\b").Where(s => s != "").ToArray();
         }

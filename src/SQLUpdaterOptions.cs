@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using System.IO;
 using System.ComponentModel;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Text;
-using System.Text.RegularExpressions;
 
 namespace JalvaDex.Primitives
 {
@@ -475,7 +473,7 @@ namespace JalvaDex.Primitives
         private string[] ReadScriptResources(string resource)
         {
             string script = ReadResources(resource);
-            return Regex.Split(script, Regex.Escape(Environment.NewLine) + @"GO\b").Where(s => s != "").ToArray();
+            return SQLUpdaterMain.SplitScript(script);
         }
     }
 }
